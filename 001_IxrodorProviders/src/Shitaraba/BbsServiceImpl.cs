@@ -62,7 +62,7 @@ namespace Ixrodor.Providers.Shitaraba
                         var boardName = paths[2] + "/" + paths[3];
                         bdesc = new BoardDesc(new BoardKey(Domain, boardName), location.Host, boardName);
                         adesc = new ArticleDesc(
-                            new ArticleKey(Domain, paths[2], paths[3]),
+                            new ArticleKey(Domain, boardName, paths[4]),
                             location.Host,
                             boardName,
                             paths[4]);
