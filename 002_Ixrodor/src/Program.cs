@@ -133,7 +133,7 @@ namespace Ixrodor {
 
 			var motherlet = new Visualet();
 			using (var form = new LayeredForm(motherlet)) {
-				var animator = new OverlayAnimator(form, new Device(), motherlet);
+				var animator = new OverlayAnimator(form, new Device(), motherlet) { FrameRate = 30 };
 				using (var tracker = new OverlayTracker(form)) {
 					form.Text = first.ToString();
 					Application.Run(form);
