@@ -37,6 +37,11 @@ namespace Ixrodor.Providers.P2P
             return this.manager.ToString();
         }
 
+        internal PeerManager Manager
+        {
+            get { return this.manager; }
+        }
+
         void manager_OnDisconnectedSession(ISession session_)
         {
             PeerSession session = (PeerSession)session_;
