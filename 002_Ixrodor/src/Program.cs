@@ -171,7 +171,7 @@ namespace Ixrodor {
 						if (peers != null) peers.ReportStatus(dict);
 						foreach (var pair in dict) Console.WriteLine("{0} = {1}", pair.Key, pair.Value);
 					} else if (line.Length > 0) {
-						PostingSession session = manager.CreatePostingContext(null, "", new[] { line });
+						PostingSession session = manager.CreatePostingContext("", "", new[] { line });
 						Console.WriteLine(session.PostMessage(context, TimeSpan.FromSeconds(10), WebRequest.DefaultWebProxy));
 					}
 				} catch (Exception ex) {
