@@ -8,10 +8,8 @@ using NUnit.Framework;
 namespace Ixrodor.Tests {
 	public class DemonstrationTests {
 		static Service Demo(out BoardDesc board, out ArticleDesc article) {
-			BoardDesc? bdesc;
 			ArticleDesc? adesc;
-			Service service = Service.ParseUrl("http://demo.example/demo1/1/", out bdesc, out adesc);
-			board = bdesc.Value;
+			Service service = ProviderTests.Parse("http://demo.example/demo1/1/", out board, out adesc);
 			article = adesc.Value;
 			return service;
 		}

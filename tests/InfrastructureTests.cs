@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Threading;
 using NUnit.Framework;
@@ -28,6 +29,40 @@ namespace Ixrodor.Tests {
 			Assert.AreEqual(1, worker.Disposals);
 			Assert.IsTrue(worker.Disposed);
 			Assert.Throws<ObjectDisposedException>(() => worker.Signal.WaitOne(0));
+		}
+
+		class Recorder : Consumer<string> {
+			public readonly List<string> Done = new List<string>(), Missed = new List<string>();
+			public readonly ManualResetEvent Gate = new ManualResetEvent(false), Finished = new ManualResetEvent(false);
+			protected override bool FilterTask(string task) {
+				return task != "drop";
+			}
+			protected override void ProcessTask(string task) {
+				Gate.WaitOne();
+				Done.Add(task);
+			}
+			protected override void ProcessMissedTask(string task) {
+				lock (Missed) Missed.Add(task);
+			}
+			protected override void ShutdownProcessing() {
+				Done.Add("shutdown");
+			}
+			protected override void FinishProcessing() {
+				Finished.Set();
+			}
+		}
+
+		[Test]
+		public void ConsumerProcessesQueuedTasksInOrderAndMissesLateOnes() {
+			var consumer = new Recorder();
+			consumer.Start();
+			foreach (string task in new[] { "a", "drop", "b" }) consumer.ProcessAsync(task);
+			consumer.ShutdownAsync();
+			consumer.ProcessAsync("late");
+			consumer.Gate.Set();
+			Assert.IsTrue(consumer.Finished.WaitOne(5000));
+			Assert.AreEqual(new[] { "a", "b", "shutdown" }, consumer.Done);
+			Assert.AreEqual(new[] { "late" }, consumer.Missed);
 		}
 
 		[Test]
