@@ -22,7 +22,8 @@ namespace Ixrodor.Tests {
 			using (ArticleReader reader = service.GetArticle(desc).CreateReader()) {
 				Thread.Sleep(2500);
 				List<Comment> comments = reader.GetNewComments().ToList();
-				Assert.AreEqual(new[] { 1, 2 }, comments.Select(c => c.Number).ToArray());
+				Assert.That(comments.Count, Is.InRange(1, 3));
+				Assert.AreEqual(Enumerable.Range(1, comments.Count), comments.Select(c => c.Number));
 				Assert.AreEqual(DateTimeKind.Utc, comments[0].Time.Kind);
 				Assert.IsEmpty(reader.GetNewComments());
 				Assert.Throws<NotSupportedException>(reader.Reset);

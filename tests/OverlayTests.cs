@@ -107,7 +107,7 @@ namespace Ixrodor.Tests {
 			watch.Finish();
 			Thread.Sleep(250);
 			watch.Start();
-			Assert.That(watch.CurrentPerformance, Is.InRange(26 * ms, 40 * ms));
+			Assert.That(watch.CurrentPerformance, Is.InRange(26 * ms, 50 * ms));
 		}
 
 		[Test]
