@@ -115,6 +115,26 @@ namespace Ixrodor.Tests {
 		}
 
 		[Test]
+		public void BoostFromTheListeningCopySetsTheReadInterval() {
+			BoardDesc board;
+			ArticleDesc? article;
+			Service service = ProviderTests.Parse(ThreadUrl, out board, out article);
+			using (var manager = ThreadManager.CreateForArticle(new Board(service, board))) {
+				PeerManager joining = Create(0);
+				joining.OnReceiveDirective += (session, command, args) => Program.TakeDirective(manager, command, args);
+				joining.ConnectPeer(port);
+				Assert.That(() => manager.Duration, Is.EqualTo(TimeSpan.FromSeconds(60)).After(3000, 50));
+				Assert.IsFalse(Program.TakeDirective(manager, "HELLO", new[] { "x" }));
+				var status = new Dictionary<string, string>();
+				joining.ReportStatus(status);
+				Assert.AreEqual("0", status["p2p:recv:other"]);
+				joining.ShutdownAsync();
+				joining.WaitForShutdown();
+				joining.Dispose();
+			}
+		}
+
+		[Test]
 		public void ByeEndsTheSessionOnBothSides() {
 			var ended = new List<ISession>();
 			connecting.OnDisconnectedSession += session => { lock (ended) ended.Add(session); };

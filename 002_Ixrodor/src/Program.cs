@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -116,6 +117,7 @@ namespace Ixrodor {
 			if (listen > 0 || connect > 0) {
 				peers = new PeerManager(Guid.NewGuid(), service, board.Key, listen);
 				peers.OnReceiveComment += (source, key, comment) => PrintComment(service, comment, "relay ");
+				peers.OnReceiveDirective += (session, command, directiveArgs) => TakeDirective(manager, command, directiveArgs);
 				Action subscribe = () => peers.Subscribe(manager.GetMonitoringArticles().Select(a => a.Key).ToArray());
 				peers.OnDidEstablishSession += session => subscribe();
 				manager.OnJoinArticle += article => subscribe();
@@ -156,6 +158,12 @@ namespace Ixrodor {
 			foreach (string line in comment.Body) {
 				Console.WriteLine("  " + line);
 			}
+		}
+
+		internal static bool TakeDirective(ThreadManager manager, string command, string[] args) {
+			if (command != "BOOST") return false;
+			manager.Duration = TimeSpan.FromSeconds(double.Parse(args[0], CultureInfo.InvariantCulture));
+			return true;
 		}
 
 		static void ReadCommands(ThreadManager manager, PeerManager peers) {
