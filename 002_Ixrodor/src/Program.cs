@@ -121,10 +121,7 @@ namespace Ixrodor {
 				Action subscribe = () => peers.Subscribe(manager.GetMonitoringArticles().Select(a => a.Key).ToArray());
 				peers.OnDidEstablishSession += session => subscribe();
 				manager.OnJoinArticle += article => subscribe();
-				if (listen > 0) {
-					manager.OnReceiveComment += (article, comment) => peers.Broadcast(manager, article.Key, comment);
-					peers.StartToListen();
-				}
+				if (listen > 0) peers.StartToListen();
 				peers.StartToCollaborate();
 				if (connect > 0) peers.ConnectPeer(connect);
 			}
