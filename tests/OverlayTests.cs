@@ -28,6 +28,19 @@ namespace Ixrodor.Tests {
 				Gone = true;
 				base.Dispose();
 			}
+			public Point Mouse;
+			public override bool ProcessMouseMessage(Form form, int x, int y, ref Message m) {
+				Mouse = new Point(x, y);
+				return true;
+			}
+		}
+
+		class ProbedForm : LayeredForm {
+			public ProbedForm(Visualet motherlet) : base(motherlet) { }
+			public void Send(int msg, long lParam) {
+				Message m = Message.Create(IntPtr.Zero, msg, IntPtr.Zero, new IntPtr(lParam));
+				WndProc(ref m);
+			}
 		}
 
 		/// <summary>Runs the form's message loop on its own thread and returns once it is shown.</summary>
@@ -52,11 +65,13 @@ namespace Ixrodor.Tests {
 			OverlayAnimator animator = null;
 			Thread ui = RunForm(() => {
 				form = new LayeredForm(motherlet);
-				animator = new OverlayAnimator(form, device, motherlet) { FrameRate = 20 };
+				animator = new OverlayAnimator(form, device, motherlet);
 				return form;
 			});
 			form.Invoke((MethodInvoker)(() => form.Size = new Size(641, 480)));
 			Assert.That(() => motherlet.Canvases.Contains(new Size(704, 512)), Is.True.After(5000, 50));
+			Assert.That(() => motherlet.Frames, Is.GreaterThan(0).After(3000, 50));
+			animator.FrameRate = 20;
 			string callbackThread = null;
 			animator.InvokeAsync((controller, d) => callbackThread = Thread.CurrentThread.Name);
 			Assert.That(() => callbackThread, Is.EqualTo("Animator").After(3000, 50));
@@ -69,6 +84,26 @@ namespace Ixrodor.Tests {
 			form.Invoke((MethodInvoker)form.Close);
 			Assert.IsTrue(ui.Join(5000));
 			Assert.IsTrue(animator.Disposed && motherlet.Gone && device.Disposed);
+		}
+
+		[Test]
+		public void MouseMessagesReachTheMotherletWithSignedClientCoordinates() {
+			var motherlet = new RecordingVisualet();
+			using (var form = new ProbedForm(motherlet)) {
+				form.Send(0x0200, 0xFFFEFFF0L);
+				Assert.AreEqual(new Point(-16, -2), motherlet.Mouse);
+			}
+		}
+
+		[Test]
+		public void PresentingWithoutAWindowReleasesTheDrawing() {
+			using (var device = new Device())
+			using (Canvas canvas = device.CreateCanvas(64, 64))
+			using (var context = new OverlayContext()) {
+				Surface surface = canvas.CreateSurface();
+				context.UpdateOverlayPrep(IntPtr.Zero, surface);
+				Assert.IsFalse(context.UpdateOverlayExec(new Rectangle(0, 0, 64, 64)));
+			}
 		}
 
 		[Test]

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Ixrodor.Providers;
 using Ixrodor.Providers.P2P;
 using NUnit.Framework;
@@ -71,12 +73,38 @@ namespace Ixrodor.Tests {
 		}
 
 		[Test]
+		public void AnUnreadableFeedbackLeavesNewSessionsPossible() {
+			Session(connecting).SendNotify("FEEDBACK", "no-port");
+			Assert.That(() => {
+				var status = new Dictionary<string, string>();
+				listening.ReportStatus(status);
+				return status["p2p:recv:feedback"];
+			}, Is.EqualTo("2").After(3000, 50));
+			PeerManager another = Create(0);
+			another.ConnectPeer(port);
+			Assert.That(() => listening.GetSessions().Length, Is.EqualTo(2).After(5000, 50));
+			another.ShutdownAsync();
+			another.WaitForShutdown();
+			another.Dispose();
+		}
+
+		[Test]
+		public void NodesSortNewestFirstAndEqualTimesCompareEqual() {
+			var time = new DateTime(2026, 12, 24, 1, 2, 3, DateTimeKind.Utc);
+			NodeInfo older = new NodeInfo(new IPEndPoint(IPAddress.Loopback, 1), time), newer = new NodeInfo(new IPEndPoint(IPAddress.Loopback, 2), time.AddSeconds(1));
+			Assert.AreEqual(new[] { -1, 0, 1 }, new[] { newer.CompareTo(older), older.CompareTo(older), older.CompareTo(newer) }.Select(Math.Sign).ToArray());
+		}
+
+		[Test]
 		public void BroadcastReachesTheOtherCopyAsARelayedComment() {
 			var received = new List<Comment>();
 			connecting.OnReceiveComment += (source, key, comment) => { lock (received) received.Add(comment); };
 			var time = new DateTime(2026, 12, 24, 1, 2, 3, 250, DateTimeKind.Utc);
 			var sent = new Comment(7, time, new[] { "one", "two <b>&" }, new[] { "name", "", "attr" }, CommentType.Normal);
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
 			listening.Broadcast(null, ArticleKey.Parse("http://jikkyo.org/tv/1700002000"), sent);
+			Thread.CurrentThread.CurrentCulture = culture;
 			Assert.That(() => received.Count, Is.EqualTo(1).After(3000, 50));
 			Comment got = received[0];
 			Assert.AreEqual(new object[] { 7, time, DateTimeKind.Utc }, new object[] { got.Number, got.Time, got.Time.Kind });

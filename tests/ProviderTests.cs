@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -28,12 +29,17 @@ namespace Ixrodor.Tests {
 
 		[Test]
 		public void EveryProviderListsItsBoards() {
-			File.WriteAllText(Path.Combine(BoardServer.DataDir, "boardlist.xml"),
-				"<bookmark><board title='My news' url='http://news.2ch.net/news/'/><board title='x' url='http://unknown.example/x/'/></bookmark>");
 			string before = Environment.CurrentDirectory;
 			Environment.CurrentDirectory = BoardServer.DataDir;
-			var menus = Provider.All.ToDictionary(p => p.ToString(), p => p.CreateBoardMenu().Select(b => b.Group + ":" + b.Name + ":" + b.Desc.WebEntityUrl).ToArray());
-			Environment.CurrentDirectory = before;
+			Dictionary<string, string[]> menus;
+			try {
+				Assert.IsEmpty(Provider.All.Single(p => p.ToString() == "boards.example").CreateBoardMenu());
+				File.WriteAllText(Path.Combine(BoardServer.DataDir, "boardlist.xml"),
+					"<bookmark><board title='My news' url='http://news.2ch.net/news/'/><board title='x' url='http://unknown.example/x/'/></bookmark>");
+				menus = Provider.All.ToDictionary(p => p.ToString(), p => p.CreateBoardMenu().Select(b => b.Group + ":" + b.Name + ":" + b.Desc.WebEntityUrl).ToArray());
+			} finally {
+				Environment.CurrentDirectory = before;
+			}
 			Assert.AreEqual(new[] { "ニュース:ニュース速報:http://news.2ch.net/news/", "ピンク:ピンク雑談:http://pie.bbspink.com/pink/" }, menus["2ch.net"]);
 			Assert.AreEqual(new[] { "雑談:雑談板:http://yy.60.kg/talk/" }, menus["yy.kakiko.com"]);
 			Assert.AreEqual(new[] { "実況:テレビ実況:http://live.jikkyo.org/tv/" }, menus["jikkyo.org"]);
@@ -82,7 +88,7 @@ namespace Ixrodor.Tests {
 			Assert.AreEqual(items[0], new Board(service, board).CreateSnapshot().Menu.First());
 		}
 
-		[Test]
+		[Test, SetCulture("th-TH")]
 		public void ReadingGivesTheWholeLogThenOnlyNewCommentsWithTheirContents() {
 			Article article = Thread("http://news.2ch.net/test/read.cgi/news/1700000000/");
 			using (ArticleReader reader = article.CreateReader()) {
@@ -97,6 +103,7 @@ namespace Ixrodor.Tests {
 				Assert.AreEqual(new DateTime(2023, 11, 14, 22, 13, 30, 500, DateTimeKind.Utc), contents.Time);
 				CommentRange range = NichannelUtil.MatchAnchorRange(string.Join("", all[2].Body)).Single();
 				Assert.AreEqual(new[] { 1, 2 }, new[] { range.StartNumber, range.LastNumber });
+				Assert.AreEqual(new[] { 1, 1, 3, 4, 6, 6 }, NichannelUtil.MatchAnchorRange("&gt;&gt;1,3-4>>6 乙").SelectMany(r => new[] { r.StartNumber, r.LastNumber }).ToArray());
 
 				Assert.IsEmpty(reader.GetNewComments());
 				Append("news.2ch.net/news/dat/1700000000.dat", "名無しさん<><>2023/11/15(水) 07:15:00.00 ID:x<> 新着 <>");
@@ -133,7 +140,7 @@ namespace Ixrodor.Tests {
 			using (ArticleReader reader = article.CreateReader()) {
 				int count = reader.GetNewComments().Count();
 				Assert.GreaterOrEqual(count, 2);
-				Append("jbbs.livedoor.jp/game/1234/dat/1700003000.dat", "名無しさん<><>2023/11/15(水) 12:01:00.00 ID:sh3<> 追加 <>", "euc-jp");
+				Append("jbbs.livedoor.jp/game/1234/dat/1700003000.dat", "名無しさん<><>2023/11/15(水) 12:01:00.00 ID:sh3<> 追加", "euc-jp");
 				Comment fresh = reader.GetNewComments().Single();
 				Assert.AreEqual(count + 1, fresh.Number);
 				Assert.AreEqual(new[] { "追加" }, fresh.Body);

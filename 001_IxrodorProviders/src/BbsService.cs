@@ -47,7 +47,7 @@ namespace Ixrodor.Providers
                         // The header is read as UTC and kept in UTC. A parse failure is only
                         // logged, and the list is still read.
                         serverTime = DateTime.Parse(res.Headers[HttpResponseHeader.Date],
-                            null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
+                            System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
                     }
                     catch
                     {
@@ -144,7 +144,7 @@ namespace Ixrodor.Providers
                 String.Format("{0}{1}", author, trip),
                 mail ?? "",
                 String.Format("{0}{1}",
-                    time.ToString("yyyy/MM/dd HH:mm:ss.FFF"), hash),
+                    time.ToString("yyyy/MM/dd HH:mm:ss.FFF", System.Globalization.CultureInfo.InvariantCulture), hash),
             };
         }
 

@@ -62,7 +62,7 @@ namespace Ixrodor.Providers
                 {
                     string serverTimeStr = res.Headers[HttpResponseHeader.Date];
                     serverTime = DateTime.Parse(serverTimeStr,
-                            null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
+                            System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
 
                     buf.ServerTime = serverTime;
                 }

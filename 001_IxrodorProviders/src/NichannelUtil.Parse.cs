@@ -2,11 +2,13 @@
  * Turns one DAT-format line into a Comment, and later splits a stored Comment back into name,
  * trip, ID, BE and time. ParseCommentLine splits the line on "<>", turns the fourth field into
  * plain text lines, classifies the post through CheckCommentType and takes the write time from the
- * third field. It keeps the raw name, mail, attribute and fifth fields as Comment data.
+ * third field. It keeps the raw name, mail, attribute and fifth fields (empty on a four-field line) as
+ * Comment data.
  * ExtractCommectContents re-reads those stored fields with the name and attribute regexes, so the
  * order of Comment data is a contract between the two.
  */
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -77,7 +79,7 @@ namespace Ixrodor.Providers
 				// UTC.
 				try
 				{
-					{ time = DateTime.ParseExact(dateString, "yyyy/MM/dd HH:mm:ss.FFF", null); }
+					{ time = DateTime.ParseExact(dateString, "yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture); }
 					{ time = DateTime.SpecifyKind(time.Value.AddHours(-9.0d), DateTimeKind.Utc); }
 				}
 				catch(FormatException)
@@ -167,7 +169,7 @@ namespace Ixrodor.Providers
 				number,
 				writeUTCTime.Value,
 				bodyLines.ToArray(),
-				new[] { parts[0], parts[1], parts[2], parts[4] },
+				new[] { parts[0], parts[1], parts[2], parts.Length > 4 ? parts[4] : string.Empty },
 				type
 			);
 		}

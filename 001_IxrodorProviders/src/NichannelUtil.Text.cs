@@ -32,11 +32,14 @@ namespace Ixrodor.Providers
 
 		/// <summary>
 		/// Lazy: numbers are parsed during enumeration, and a value beyond int range throws at that
-		/// point. "&gt;&gt;12" yields 12–12 and "&gt;&gt;5-7" yields 5–7.
+		/// point. "&gt;&gt;12" yields 12–12 and "&gt;&gt;5-7" yields 5–7; every number or range of
+		/// an anchor is yielded, so "&gt;&gt;1,3-4&gt;&gt;6" yields 1–1, 3–4 and 6–6.
 		/// </summary>
 		public static IEnumerable<CommentRange> MatchAnchorRange(string text)
 		{
-			foreach(Match m in reAnchor.Matches(text))
+			foreach(Match anchor in reAnchor.Matches(text))
+			foreach(Capture exp in anchor.Groups["exp"].Captures)
+			foreach(Match m in rePointer.Matches(exp.Value))
 			{
 				int n0 = int.Parse(m.Groups["n0"].Value);
 				CommentRange range;

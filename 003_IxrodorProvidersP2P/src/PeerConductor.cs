@@ -111,26 +111,33 @@ namespace Ixrodor.Providers.P2P
 
             // 削除するものをクローラーから削除
             List<PeerCrawler> junks = new List<PeerCrawler>();
-            foreach (ArticleKey key in leaves)
+            lock (this.crawlers)
             {
-                PeerCrawler crawler;
-                if (this.crawlers.TryGetValue(key, out crawler) && !crawler.Quit(session))
+                foreach (ArticleKey key in leaves)
                 {
-                    this.crawlers.Remove(key);
-                    junks.Add(crawler);
+                    PeerCrawler crawler;
+                    if (this.crawlers.TryGetValue(key, out crawler) && !crawler.Quit(session))
+                    {
+                        this.crawlers.Remove(key);
+                        junks.Add(crawler);
+                    }
+                }
+
+                // 追加するものをクローラーに追加
+                foreach (ArticleKey key in entries)
+                {
+                    PeerCrawler crawler;
+                    if (!this.crawlers.TryGetValue(key, out crawler))
+                    {
+                        this.crawlers[key] = crawler = new PeerCrawler(this, key);
+                        crawler.Start();
+                    }
+                    crawler.Join(session);
                 }
             }
-
-            // 追加するものをクローラーに追加
-            foreach (ArticleKey key in entries)
+            foreach (PeerCrawler crawler in junks)
             {
-                PeerCrawler crawler;
-                if (!this.crawlers.TryGetValue(key, out crawler))
-                {
-                    this.crawlers[key] = crawler = new PeerCrawler(this, key);
-                    crawler.Start();
-                }
-                crawler.Join(session);
+                crawler.ShutdownAsync();
             }
         }
 

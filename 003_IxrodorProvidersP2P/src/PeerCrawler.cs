@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 
@@ -88,7 +89,7 @@ namespace Ixrodor.Providers.P2P {
 		void Send(Comment comment) {
 			foreach (PeerSession session in sessions.ToArrayLocked()) {
 				session.SendNotify("BROADCAST", PeerManager.ConvertFromLocationId(session, key), comment.Number.ToString(),
-					comment.Time.ToString("yyyy/MM/dd HH:mm:ss.FFF"), string.Join(Environment.NewLine, comment.Body), string.Join(Environment.NewLine, comment.Data));
+					comment.Time.ToString("yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture), string.Join(Environment.NewLine, comment.Body), string.Join(Environment.NewLine, comment.Data));
 			}
 		}
 	}

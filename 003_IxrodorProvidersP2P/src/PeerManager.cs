@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -162,7 +163,10 @@ namespace Ixrodor.Providers.P2P {
 		PeerSession EstablishSessionWith(TcpClient client, Version protocol, Version program, Guid peerId, bool servermode) {
 			PeerSession session;
 			lock (sessionlist) {
-				if (shutdown) return null;
+				if (shutdown) {
+					client.Close();
+					return null;
+				}
 				session = new PeerSession(this, client, protocol, program, peerId, servermode);
 				sessionlist.Add(session);
 			}
@@ -242,7 +246,7 @@ namespace Ixrodor.Providers.P2P {
 				}
 
 				if (session.ProtocolVersion >= Protocol.VersionToSendRawData) {
-					session.SendNotify("BROADCAST", locationId, comment.Number.ToString(), comment.Time.ToString("yyyy/MM/dd HH:mm:ss.FFF"), alignedBody, string.Join(Environment.NewLine, comment.Data));
+					session.SendNotify("BROADCAST", locationId, comment.Number.ToString(), comment.Time.ToString("yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture), alignedBody, string.Join(Environment.NewLine, comment.Data));
 				} else if (session.ProtocolVersion == Protocol.VersionToSendRawDataOld) {
 					session.SendNotify("BROADCAST", locationId, comment.Number.ToString(), alignedBody, string.Join(Environment.NewLine, comment.Data));
 				} else {
@@ -296,7 +300,7 @@ namespace Ixrodor.Providers.P2P {
 					ArticleKey akey = ConvertToArticleKey(session, tr.RequestData[0]);
 					var number = int.Parse(tr.RequestData[1]);
 					if (session.ProtocolVersion >= Protocol.VersionToStrictCache) {
-						DateTime time = DateTime.ParseExact(tr.RequestData[2], "yyyy/MM/dd HH:mm:ss.FFF", null);
+						DateTime time = DateTime.ParseExact(tr.RequestData[2], "yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture);
 						time = DateTime.SpecifyKind(time, DateTimeKind.Utc);
 						string[] body = tr.RequestData[3].Split(SEPARATER_NEW, StringSplitOptions.None);
 						string[] data = tr.RequestData[4].Split(SEPARATER_NEW, StringSplitOptions.None);
@@ -328,8 +332,9 @@ namespace Ixrodor.Providers.P2P {
 
 			case "FEEDBACK": {
 					Interlocked.Increment(ref perf_recv_feedback);
-					if (session.Passive) {
-						this.RegisterEntrypoint(NetUtility.GetEndPoint(tr.RequestData[0], false));
+					IPEndPoint entrypoint = NetUtility.GetEndPoint(tr.RequestData[0], false);
+					if (session.Passive && entrypoint != null) {
+						this.RegisterEntrypoint(entrypoint);
 					}
 				} break;
 
@@ -506,7 +511,7 @@ namespace Ixrodor.Providers.P2P {
 			return NetUtility.Serialize(this.EndPoint) + "%" + Utility.Serialize(time);
 		}
 		public int CompareTo(NodeInfo other) {
-			return 1 - this.UpdatedTime.CompareTo(other.UpdatedTime);
+			return -this.UpdatedTime.CompareTo(other.UpdatedTime);
 		}
 
 		public static NodeInfo Parse(string text, Version protocolVersion) {

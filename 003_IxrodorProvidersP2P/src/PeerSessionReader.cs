@@ -80,8 +80,13 @@ namespace Ixrodor.Providers.P2P
                         return null;
                     }
                     this.client.ReceiveTimeout = 3000;
-                    int tid = int.Parse(tidText);
-                    int lineCount = int.Parse(reader.ReadLine()) - 1;
+                    int tid, lineCount;
+                    if (!int.TryParse(tidText, out tid) || !int.TryParse(reader.ReadLine(), out lineCount))
+                    {
+                        session.Disconnect();
+                        return null;
+                    }
+                    lineCount--;
                     string command = reader.ReadLine();
                     List<string> received = new List<string>();
                     if (session.ProtocolVersion < Protocol.VersionToEncodeContents)
@@ -95,8 +100,13 @@ namespace Ixrodor.Providers.P2P
                     {
                         for (int i = 0; i < lineCount; i++)
                         {
-                            string line = reader.ReadLine().Replace("<br>", Environment.NewLine);
-                            received.Add(HttpUtility.HtmlDecode(line));
+                            string line = reader.ReadLine();
+                            if (line == null)
+                            {
+                                session.Disconnect();
+                                return null;
+                            }
+                            received.Add(HttpUtility.HtmlDecode(line.Replace("<br>", Environment.NewLine)));
                         }
                     }
                     string[] lines = received.ToArray();

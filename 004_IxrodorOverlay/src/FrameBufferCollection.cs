@@ -73,7 +73,9 @@ namespace Ixrodor.Overlay
 		public void PushBuffer(Bitmap surface, long time)
 		{
 			lock( readyqueue ) {
+				// Once the pool is disposed, a pushed bitmap is disposed here, as in ReturnBuffer.
 				if( Disposed ) {
+					surface.Dispose();
 					return;
 				}
 				readyqueue.Enqueue(new Item(time, surface));

@@ -69,10 +69,10 @@ namespace Ixrodor.Overlay
 
 		/// <summary>
 		/// Refreshed by the Move and Resize handlers; it is Rectangle.Empty until the first of them
-		/// runs.
+		/// runs. The field is read and written under the form's lock, so no torn mix is read.
 		/// </summary>
 		public Rectangle CachedBounds {
-			get { return bounds; }
+			get { lock( this ) { return bounds; } }
 		}
 
 		protected override void CreateHandle()
@@ -148,8 +148,8 @@ namespace Ixrodor.Overlay
 							// Client mouse messages pack x in the low word and y in the high word
 							// of LParam; for 0x00200010 this gives x = 16 and y = 32. Non-client
 							// messages carry screen coordinates and are passed on as they are.
-							uint LP0 = (uint)(int)m.LParam;
-							int x = (int)(ushort)LP0;
+							uint LP0 = (uint)(long)m.LParam;
+							int x = (int)(short)LP0;
 							int y = (int)(short)(LP0 >> 16);
 							// A true return means the motherlet handled the message, so default
 							// window processing is skipped; false falls through to base.WndProc.
@@ -167,7 +167,7 @@ namespace Ixrodor.Overlay
 		private void OverlayForm_Move(object sender, EventArgs e)
 		{
 			unchecked {
-				bounds = Bounds;
+				lock( this ) { bounds = Bounds; }
 				// The barrier makes the new bounds visible to the animator thread, which reads
 				// CachedBounds, before listeners run.
 				Thread.MemoryBarrier();
@@ -180,7 +180,7 @@ namespace Ixrodor.Overlay
 		private void OverlayForm_Resize(object sender, EventArgs e)
 		{
 			unchecked {
-				bounds = Bounds;
+				lock( this ) { bounds = Bounds; }
 				if( OnSizeChanged != null ) {
 					OnSizeChanged(bounds.Size);
 				}

@@ -55,7 +55,7 @@ namespace Ixrodor.Overlay
 		private volatile bool alphaEnabled = true;
 		private volatile bool alphaCapable;
 		private bool vsync;
-		private int framerate;
+		private int framerate = 60;
 		/// <summary>
 		/// Milliseconds at the end of each frame wait that are spent busy-polling the counter
 		/// instead of blocking; zero means no spinning.
@@ -119,7 +119,7 @@ namespace Ixrodor.Overlay
 		public int FrameRate {
 			get { return framerate; }
 			set {
-				if( value < 0 ) {
+				if( value <= 0 ) {
 					throw new ArgumentOutOfRangeException("value");
 				}
 				framerate = value;
@@ -188,6 +188,7 @@ namespace Ixrodor.Overlay
 
 			Canvas canvas = null;
 			Surface surface = null;
+			OverlayContext overlayctx = null;
 			try {
 				unchecked {
 					long clkPerSec = Kernel32.PerformanceFrequency;
@@ -195,7 +196,7 @@ namespace Ixrodor.Overlay
 					// the present step. Both re-estimate every 2 seconds.
 					PerformanceWatch periodDetector = new PerformanceWatch(TimeSpan.FromSeconds(2.0), 50);
 					PerformanceWatch procDetector   = new PerformanceWatch(TimeSpan.FromSeconds(2.0), 1);
-					OverlayContext overlayctx = new OverlayContext();
+					overlayctx = new OverlayContext();
 					// Set when the last present failed; the next frame then targets the measured
 					// period and skips the wait.
 					bool processSlip = false;
@@ -280,11 +281,12 @@ namespace Ixrodor.Overlay
 				Console.Write(ex);
 			}
 			finally {
-				// Unbinds the motherlet before disposing the canvas and surface this thread
-				// created.
+				// Unbinds the motherlet before disposing the canvas, surface and overlay context
+				// this thread created.
 				motherlet.Bind(null, null, null);
 				Utility.DisposeIfNotNull(surface);
 				Utility.DisposeIfNotNull(canvas);
+				Utility.DisposeIfNotNull(overlayctx);
 			}
 		}
 
@@ -429,6 +431,7 @@ namespace Ixrodor.Overlay
 			context = this.surface.BeginDraw();
 			wndhandle = hwnd;
 			if( wndhandle == IntPtr.Zero ) {
+				context.Dispose();
 				context = null;
 				devcontext = IntPtr.Zero;
 			}
@@ -469,7 +472,7 @@ namespace Ixrodor.Overlay
 
 				context.ReleaseDC();
 			}
-			context.Dispose();
+			Utility.DisposeIfNotNull(context);
 			return slip;
 		}
 	}

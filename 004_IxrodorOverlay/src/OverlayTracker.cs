@@ -145,12 +145,14 @@ namespace Ixrodor.Overlay
 					if( OnAttached != null ) {
 						OnAttached(this);
 					}
-					wndAttached = wndNext;
 					rectAttached = rectNext;
 					relative.L = (double)pl / rectNext.Width;
 					relative.R = (double)pr / rectNext.Width;
 					relative.T = (double)pt / rectNext.Height;
 					relative.B = (double)pb / rectNext.Height;
+					// Set last, so the polling thread never places the form from fractions not
+					// yet stored.
+					wndAttached = wndNext;
 				}
 				catch {
 				}

@@ -20,7 +20,7 @@ namespace Ixrodor.Overlay
 				double x2 = rc.Right - rc.Width * R;
 				double y1 = rc.Top + rc.Height * T;
 				double y2 = rc.Bottom - rc.Height * B;
-				return new Rectangle((int)x1, (int)y1, (int)(x2 - x1), (int)(y2 - y1));
+				return new Rectangle((int)x1, (int)y1, (int)x2 - (int)x1, (int)y2 - (int)y1);
 			}
 		}
 	}

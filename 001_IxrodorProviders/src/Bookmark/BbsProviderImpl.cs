@@ -16,10 +16,11 @@ namespace Ixrodor.Providers.Bookmark
 
         protected override BoardInfo[] CreateBoardMenuImpl()
         {
-            // When the file cannot be read, Read returns a fresh BoardList.
+            // When the file cannot be read, Read returns a fresh BoardList with no entries, which
+            // gives an empty menu.
             var boardList = BoardList.Read();
 
-            return boardList.boardList.Select((item) =>
+            return (boardList.boardList ?? new BoardEntry[0]).Select((item) =>
                 {
                     BoardDesc? boardDesc;
                     ArticleDesc? articleDesc;

@@ -21,7 +21,7 @@ namespace Ixrodor.Providers.Bookmark
             {
                 // The file name is relative, so it is resolved against the process's current
                 // directory.
-                using (var src = new FileStream("boardlist.xml", FileMode.Open))
+                using (var src = new FileStream("boardlist.xml", FileMode.Open, FileAccess.Read))
                 {
                     return (BoardList)ser.Deserialize(src);
                 }

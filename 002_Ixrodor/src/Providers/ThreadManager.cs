@@ -77,12 +77,14 @@ namespace Ixrodor.Providers {
 
         /// <summary>
         /// The tracer is disposed before the monitors, and the monitors are disposed without being
-        /// removed from monitorlist and without firing OnExitArticle.
+        /// removed from monitorlist and without firing OnExitArticle; their threads' termination
+        /// no longer reaches this manager.
         /// </summary>
         protected override void DisposeImpl()
         {
             Utility.DisposeIfNotNull(tracer);
             foreach (ThreadMonitor m in monitorlist.ToArrayLocked()) {
+                m.Article.OnTerminated -= article_OnTerminated;
                 m.Dispose();
             }
         }
@@ -179,7 +181,8 @@ namespace Ixrodor.Providers {
         /// <summary>
         /// Reconciles the monitors with a new ranked candidate list and returns whether any monitor
         /// was dropped or added. A monitor's rank is its thread's index in candidates, and a
-        /// monitor whose thread is not a candidate gets -1, so it sorts before rank 0.
+        /// monitor whose thread is not a candidate gets -1, so it sorts before rank 0; the top
+        /// candidate counts as monitored when any monitor has rank 0.
         /// </summary>
         private bool tracer_OnChangeCandidates(MonitoringArticle[] candidates)
         {
@@ -201,7 +204,7 @@ namespace Ixrodor.Providers {
                 dropped.AddRange(rankMap.Where(e => e.Value >= 4).Select(e => e.Key));
 
                 // 最上位の候補を監視していないなら、最下位の監視を置き換える (流量重視)
-                if (monitors.Length > 0 && rankMap[monitors[0]] != 0 && monitorlist.Count - dropped.Count >= this.MonitoringThreadCount) {
+                if (monitors.Length > 0 && !rankMap.ContainsValue(0) && monitorlist.Count - dropped.Count >= this.MonitoringThreadCount) {
                     // The swap happens only when the slots stay full after the earlier drops.
                     // Example: count 2, monitors at ranks 1 and 2, nothing dropped: 2 - 0 >= 2, so
                     // the rank-2 monitor goes, lackingCount becomes 1 and the rank-0 candidate is
