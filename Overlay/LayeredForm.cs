@@ -148,9 +148,9 @@ namespace Ixrodor.Overlay
 							// Client mouse messages pack x in the low word and y in the high word
 							// of LParam; for 0x00200010 this gives x = 16 and y = 32. Non-client
 							// messages carry screen coordinates and are passed on as they are.
-							uint LP0 = (uint)(long)m.LParam;
-							int x = (int)(short)LP0;
-							int y = (int)(short)(LP0 >> 16);
+							uint lparam = (uint)(long)m.LParam;
+							int x = (short)lparam;
+							int y = (short)(lparam >> 16);
 							// A true return means the motherlet handled the message, so default
 							// window processing is skipped; false falls through to base.WndProc.
 							if( motherlet.ProcessMouseMessage(this, x, y, ref m) ) {

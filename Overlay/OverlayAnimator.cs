@@ -180,8 +180,7 @@ namespace Ixrodor.Overlay
 			// then lifts it to time-critical, and a failure is only logged.
 			if( si.dwNumberOfProcessors >= 2 ) {
 				Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Highest;
-				bool ok = Kernel32.SetThreadPriority(Kernel32.GetCurrentThread(), Ixrodor.Win32.ThreadPriority.THREAD_PRIORITY_TIME_CRITICAL);
-				if( !ok ) {
+				if( !Kernel32.SetThreadPriority(Kernel32.GetCurrentThread(), Ixrodor.Win32.ThreadPriority.THREAD_PRIORITY_TIME_CRITICAL) ) {
 					Console.WriteLine("FAILED TO CALL SetThreadPriority: Error = 0x{0:X}", Marshal.GetLastWin32Error());
 				}
 			}
@@ -292,13 +291,13 @@ namespace Ixrodor.Overlay
 
 		private void AcceptUpdatedObjects(Device device, ref Canvas curcanvas, ref Surface cursurface)
 		{
-			DrawContext n1 = Interlocked.Exchange(ref newcontext, null);
-			if( n1 == null ) {
+			DrawContext context = Interlocked.Exchange(ref newcontext, null);
+			if( context == null ) {
 				return;
 			}
 			// Rounds the buffer up in 64-pixel steps. A 641x480 window gets a 704x512 canvas, and
 			// a later 650x500 fits the same canvas without reallocation.
-			Size newsize = OverlayUtil.CeilSize(n1.wndsize, 64);
+			Size newsize = OverlayUtil.CeilSize(context.wndsize, 64);
 			if( cursurface == null || curcanvas.Size != newsize ) {
 				Utility.DisposeIfNotNull(cursurface);
 				Utility.DisposeIfNotNull(curcanvas);
@@ -308,7 +307,7 @@ namespace Ixrodor.Overlay
 				// window size.
 				motherlet.Bind(device, curcanvas, cursurface);
 			}
-			motherlet.SizeTo(n1.wndsize.Width, n1.wndsize.Height);
+			motherlet.SizeTo(context.wndsize.Width, context.wndsize.Height);
 		}
 
 		private void ProcessAsyncCallbacks(Device device)
@@ -453,7 +452,7 @@ namespace Ixrodor.Overlay
 				// it is.
 				Ixrodor.Win32.Size szWin = new Ixrodor.Win32.Size(wndBounds.Size);
 
-				bool res3 = User32.UpdateLayeredWindow(
+				bool updated = User32.UpdateLayeredWindow(
 					wndhandle,		// Window to update
 					IntPtr.Zero,	// New screen DC
 					IntPtr.Zero,	// New window position
@@ -464,11 +463,11 @@ namespace Ixrodor.Overlay
 					ref AlphaBlendFunction, // Blend settings
 					User32.ULW_ALPHA
 				);
-				if( !res3 ) {
+				if( !updated ) {
 					Console.WriteLine("ULW failed");
 				}
 				// True when the update failed; the animator uses this to switch to its slip path.
-				slip |= !res3;
+				slip |= !updated;
 
 				context.ReleaseDC();
 			}

@@ -3,7 +3,7 @@
  * ends, AttachGroundWindow runs on the UI thread, picks the window the form sits on, and records
  * the form's margins as fractions of that window's size. A background worker then polls. While
  * attached, it re-places the form from those fractions whenever the window's rectangle changes,
- * and detaches if IsIconicMaybe reports the window or a call throws. Otherwise it only re-asserts
+ * and detaches if IsIconic reports the window or a call throws. Otherwise it only re-asserts
  * topmost order. Polling does nothing until Enabled is set.
  */
 using System;
@@ -179,8 +179,8 @@ namespace Ixrodor.Overlay
 			if( wndAttached == IntPtr.Zero ) {
 				// Not attached: if GetOverlayingWindows reports any windows for the form, the form
 				// is pushed back to the top of the topmost band without moving or resizing.
-				IntPtr[] owners = User32.GetOverlayingWindows(wndself);
-				if( owners.Length == 0 ) {
+				IntPtr[] overlaying = User32.GetOverlayingWindows(wndself);
+				if( overlaying.Length == 0 ) {
 					return;
 				}
 				User32.SetWindowPos(wndself, User32.HWND_TOPMOST, 0, 0, 0, 0, User32.SWP_NOMOVE | User32.SWP_NOSIZE);
@@ -199,7 +199,7 @@ namespace Ixrodor.Overlay
 						User32.SetWindowPos(wndself, User32.HWND_TOPMOST, 0, 0, 0, 0, User32.SWP_NOMOVE | User32.SWP_NOSIZE);
 						return;
 					}
-					else if( User32.IsIconicMaybe(wndAttached) ) {
+					else if( User32.IsIconic(wndAttached) ) {
 						// Detaching here sends later polls down the unattached branch instead of
 						// resizing the form to follow the window.
 						wndAttached = IntPtr.Zero;

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the renderer that part 004 draws with (Ixrodor.Gfx and Ixrodor.Visualite), over
+ * Stand-in for the renderer that the overlay draws with (Ixrodor.Gfx and Ixrodor.Visualite), over
  * System.Drawing: a canvas is a premultiplied-alpha bitmap, a surface draws on it, and a
  * visualet clears it to transparent and paints its children.
  */

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows API that part 004 calls (kernel32, user32, gdi32, dwmapi, winmm),
+ * Stand-in for the Windows API that the overlay calls (kernel32, user32, gdi32, dwmapi, winmm),
  * which this machine does not have. Timing comes from Stopwatch, DWM is reported as unavailable,
  * window calls are answered from this program's own forms, and UpdateLayeredWindow shows the
  * frame as the form's background image.
@@ -214,7 +214,7 @@ namespace Ixrodor.Win32 {
 			return control != null && control.Visible;
 		}
 
-		public static bool IsIconicMaybe(IntPtr hwnd) {
+		public static bool IsIconic(IntPtr hwnd) {
 			Form form = FormOf(hwnd);
 			return form != null && form.WindowState == FormWindowState.Minimized;
 		}
