@@ -88,7 +88,7 @@ namespace Ixrodor.Providers.P2P {
 
 		void Send(Comment comment) {
 			foreach (PeerSession session in sessions.ToArrayLocked()) {
-				session.SendNotify("BROADCAST", PeerManager.ConvertFromLocationId(session, key), comment.Number.ToString(),
+				session.SendNotify("BROADCAST", PeerManager.ConvertToLocationId(session, key), comment.Number.ToString(),
 					comment.Time.ToString("yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture), string.Join(Environment.NewLine, comment.Body), string.Join(Environment.NewLine, comment.Data));
 			}
 		}

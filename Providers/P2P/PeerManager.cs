@@ -217,8 +217,7 @@ namespace Ixrodor.Providers.P2P {
 		}
 
 		internal void ForEachSession(Func<PeerSession, bool> predicator) {
-			PeerSession[] sessions = this.sessionlist.ToArrayLocked();
-			foreach (PeerSession session in sessions) {
+			foreach (PeerSession session in this.sessionlist.ToArrayLocked()) {
 				try {
 					if (!predicator(session))
 						break;
@@ -229,15 +228,14 @@ namespace Ixrodor.Providers.P2P {
 			}
 		}
 		public void Broadcast(object sender, ArticleKey articleKey, Comment comment) {
-			DateTime time = comment.Time;
-			if (time.Kind != DateTimeKind.Utc)
+			if (comment.Time.Kind != DateTimeKind.Utc)
 				throw new ArgumentException("comment.Time.Kind is not UTC", "comment");
 
 			CommentContents contents = null;
 
 			foreach (PeerSession session in sessionlist.ToArrayLocked()) {
 				if (session == sender) continue;
-				var locationId = ConvertFromLocationId(session, articleKey);
+				var locationId = ConvertToLocationId(session, articleKey);
 				string alignedBody;
 				if (session.ProtocolVersion < Protocol.VersionToEncodeContents) {
 					alignedBody = string.Join("<ixrodor:br/>", comment.Body);
@@ -357,19 +355,18 @@ namespace Ixrodor.Providers.P2P {
 
 
 
-		internal static string ConvertFromLocationId(PeerSession session, ArticleKey locationId) {
+		internal static string ConvertToLocationId(PeerSession session, ArticleKey articleKey) {
 			if (session.ProtocolVersion >= Protocol.VersionToUseLocationId) {
-				return locationId.ToString();
+				return articleKey.ToString();
 			}
-			string[] local = locationId.PermanentUrl.AbsolutePath.Split('/');
+			string[] local = articleKey.PermanentUrl.AbsolutePath.Split('/');
 			if (local.Length != 3) throw new FormatException();	// []/MIDDLE/[]
 			if (local[0].Length > 0) throw new FormatException();
 			return string.Format("{0}/{1}.dat", local[1], local[2]);
 		}
 		internal static ArticleKey ConvertToArticleKey(PeerSession session, string receivedLocation) {
 			if (session.ProtocolVersion >= Protocol.VersionToUseLocationId) {
-				var akey = ArticleKey.Parse(receivedLocation);
-				return akey;
+				return ArticleKey.Parse(receivedLocation);
 			}
 			if (receivedLocation.EndsWith(".dat")) {
 				receivedLocation = receivedLocation.Substring(0, receivedLocation.Length - 4);
