@@ -190,7 +190,7 @@ namespace Ixrodor.Providers {
 
             var dropped = new List<ThreadMonitor>();
             var nextmon = new List<MonitoringArticle>();
-            var orginfo = new List<Article>();
+            var monitorings = new List<Article>();
 
             lock (monitorlist) {
                 Dictionary<ThreadMonitor, int> rankMap = monitorlist.ToDictionary(m => m, m => Array.IndexOf(articleKeys, m.Article.Key));
@@ -223,9 +223,9 @@ namespace Ixrodor.Providers {
                     nextmon.AddRange(candidates.Where(cand => !map.ContainsKey(cand.Key)).Take(lackingCount));
                 }
 
-                // orginfo holds the surviving monitors' articles; newly joined ones are appended
+                // monitorings holds the surviving monitors' articles; newly joined ones are appended
                 // below so the status event sees the final set.
-                orginfo.AddRange(monitorlist.Where(m => !dropped.Contains(m)).Select(m => m.Article));
+                monitorings.AddRange(monitorlist.Where(m => !dropped.Contains(m)).Select(m => m.Article));
             }
 
             // Exits and joins run after the lock is released, and JoinArticle starts its monitor
@@ -236,11 +236,11 @@ namespace Ixrodor.Providers {
             foreach (MonitoringArticle cand in nextmon) {
                 Article article = cand.GetArticle();
                 this.JoinArticle(article);
-                orginfo.Add(article);
+                monitorings.Add(article);
             }
 
             if (OnUpdateMonitoringStatus != null)
-                OnUpdateMonitoringStatus(candidates, orginfo.ToArray());
+                OnUpdateMonitoringStatus(candidates, monitorings.ToArray());
 
             return dropped.Count > 0 || nextmon.Count > 0;
         }
@@ -334,7 +334,7 @@ namespace Ixrodor.Providers {
             // find it in monitorlist.
             this.JoinArticle(article);
             if (tracer != null) {
-                tracer.OnChangeCandidates += new ThreadTracer.TraceHandler(tracer_OnChangeCandidates);
+                tracer.OnChangeCandidates += tracer_OnChangeCandidates;
                 tracer.Start();
             }
         }

@@ -86,9 +86,9 @@ namespace Ixrodor.Providers {
 						manager.FireRetrievePrep(article);
 						try {
 							try {
-								var e = reader.GetNewComments();
-								if(e == null) break;
-								foreach(var comment in e) {
+								var comments = reader.GetNewComments();
+								if(comments == null) break;
+								foreach(var comment in comments) {
 									manager.FireReceiveMessage(this, comment);
 								}
 								if(timeout > 0) {
@@ -132,8 +132,7 @@ namespace Ixrodor.Providers {
 						this.signal.Reset();
 						retrieveRequested = true;
 					} else {
-						var foundSignal = this.signal.WaitOne(waitUntil);
-						if(!foundSignal) {
+						if(!this.signal.WaitOne(waitUntil)) {
 							retrieveRequested = true;
 						}
 					}

@@ -78,8 +78,7 @@ namespace Ixrodor.Providers {
 						ToArray();
 
 					if(prev != null && !prev.SequenceEqual(next, new ArticleComparator())) {
-						bool flag = KeepThread(prev, next);
-						if(flag) {
+						if(KeepThread(prev, next)) {
 							schedule.Enqueue(TimeSpan.FromSeconds(15));
 							schedule.Enqueue(TimeSpan.FromSeconds(15));
 							schedule.Enqueue(TimeSpan.FromSeconds(30));

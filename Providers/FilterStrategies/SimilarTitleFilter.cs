@@ -58,9 +58,9 @@ namespace Ixrodor.Providers.FilterStrategies
             if (scores.Count >= 2) {
                 double th = 0;
                 int redzone = this.service.CommentCountLimit * 95 / 100;
-                var z = scores.FirstOrDefault(item => item.reference.LastCommentNumber < redzone);
-                if (z != null) {
-                    th = z.similarity * 0.9;
+                var best = scores.FirstOrDefault(item => item.reference.LastCommentNumber < redzone);
+                if (best != null) {
+                    th = best.similarity * 0.9;
                 }
                 scores.RemoveAll(item => item.similarity < th);
             }

@@ -34,9 +34,7 @@ namespace Ixrodor.Providers.RankingStrategies {
 			var velocity = new Dictionary<ArticleKey, int>();
 			foreach(var key in next.Keys) {
 				if(prev.ContainsKey(key)) {
-					MonitoringArticle n = next[key];
-					var v = n.CommentCount - prev[key].CommentCount;
-					velocity[next[key].Key] = v;
+					velocity[next[key].Key] = next[key].CommentCount - prev[key].CommentCount;
 				} else {
 					velocity[next[key].Key] = next[key].CommentCount;
 				}
