@@ -18,7 +18,7 @@ namespace Ixrodor.Providers.Jikkyo
 		static readonly Regex reGroup = new Regex("<BR><B>(?<grpname>[^<]+)</B><BR>");
 
 		//<A HREF=/dat/8001.cgi SKIP=1000>☆Vipper☆自治スレ</A><BR>
-		static readonly Regex reCategory = new Regex("<A HREF=(?<href>[^>]+)>(?<name>[^<]+)</A>");
+		static readonly Regex reBoard = new Regex("<A HREF=(?<href>[^>]+)>(?<name>[^<]+)</A>");
 
 		public override string[] BbsTableUrl
 		{
@@ -45,7 +45,7 @@ namespace Ixrodor.Providers.Jikkyo
 		{
 			return new HtmlBoardMenuParser {
 				GroupHtmlExpression = reGroup,
-				BoardHtmlExpression = reCategory
+				BoardHtmlExpression = reBoard
 			}.Parse(text);
 		}
 	}

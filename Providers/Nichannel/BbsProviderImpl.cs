@@ -18,7 +18,7 @@ namespace Ixrodor.Providers.Nichannel
 		static readonly Regex reGroup = new Regex("<B>(?<grpname>[^<]+)</B>", RegexOptions.ExplicitCapture);
 
 		// <A HREF=http://...>さんがCOTエラー無し</A><br>
-		static readonly Regex reCategory = new Regex("<A HREF=(?<href>[^ >]+)>(?<name>[^<]+)</(A|a)>", RegexOptions.ExplicitCapture);
+		static readonly Regex reBoard = new Regex("<A HREF=(?<href>[^ >]+)>(?<name>[^<]+)</(A|a)>", RegexOptions.ExplicitCapture);
 
 		public override Encoding Encoding
 		{
@@ -54,7 +54,7 @@ namespace Ixrodor.Providers.Nichannel
 				TableStartingText = "<A HREF=http",
 				TableClosingText = "</font>",
 				GroupHtmlExpression = reGroup,
-				BoardHtmlExpression = reCategory
+				BoardHtmlExpression = reBoard
 			}.Parse(text);
 		}
 	}

@@ -86,8 +86,7 @@ namespace Ixrodor.Providers.Nichannel
         /// </summary>
         private static string GetRunningHost(string host, string board)
         {
-            var runningHost = host;
-            return runningHost;
+            return host;
         }
 
         protected override string GetArticleMenuUrl(BoardDesc desc)
@@ -104,8 +103,8 @@ namespace Ixrodor.Providers.Nichannel
 
         protected override CommentType CheckCommentTypeImpl(int number, string[] body, string[] data)
         {
-            // Here the comment type is checked with the kako flag set to false.
-            return NichannelUtil.CheckCommentType(number, data[0], data[1], data[2], /*kako=*/ false);
+            // Here the comment type is checked with the shitaraba flag set to false.
+            return NichannelUtil.CheckCommentType(number, data[0], data[1], data[2], /*shitaraba=*/ false);
         }
 
         protected override CommentContents ExtractCommectContentsImpl(Comment comment)
@@ -119,9 +118,8 @@ namespace Ixrodor.Providers.Nichannel
             var postingUrl = GetPostingUrl(desc);
             var referer = GetRefererUrlForPosting(desc);
             // Segments 0 and 1 are passed to the session as the board and thread names.
-            var ps = new PostingSessionImpl(desc,
+            return new PostingSessionImpl(desc,
                 postingUrl, referer, paths[0], paths[1], author, mailto, body);
-            return ps;
         }
 
         protected string GetPostingUrl(ArticleDesc desc)

@@ -95,8 +95,8 @@ namespace Ixrodor.Providers.Shitaraba
 
         protected override CommentType CheckCommentTypeImpl(int number, string[] body, string[] data)
         {
-            // Here the comment type is checked with the kako flag set to true.
-            return NichannelUtil.CheckCommentType(number, data[0], data[1], data[2], /*kako=*/ true);
+            // Here the comment type is checked with the shitaraba flag set to true.
+            return NichannelUtil.CheckCommentType(number, data[0], data[1], data[2], /*shitaraba=*/ true);
         }
 
         protected override CommentContents ExtractCommectContentsImpl(Comment comment)

@@ -15,7 +15,7 @@ namespace Ixrodor.Providers.YyKakiko
 	internal class BbsProviderImpl : BbsProvider
 	{
 		static readonly Regex reGroup = new Regex("<b>(?<grpname>[^<]+)</a></b>");
-		static readonly Regex reCategory = new Regex("<a href=\"(?<href>[^\"]+)\">(?<name>[^<]+)</a>");
+		static readonly Regex reBoard = new Regex("<a href=\"(?<href>[^\"]+)\">(?<name>[^<]+)</a>");
 
 		public override string[] BbsTableUrl
 		{
@@ -42,7 +42,7 @@ namespace Ixrodor.Providers.YyKakiko
 		{
 			return new HtmlBoardMenuParser {
 				GroupHtmlExpression = reGroup,
-				BoardHtmlExpression = reCategory
+				BoardHtmlExpression = reBoard
 			}.Parse(text);
 		}
 	}
