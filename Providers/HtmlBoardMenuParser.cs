@@ -93,9 +93,7 @@ namespace Ixrodor.Providers
 
 
             // Duplicate entries are merged according to BoardInfo's own equality.
-            var buf = boards.Distinct().ToArray();
-
-            return buf;
+            return boards.Distinct().ToArray();
         }
     }
 }

@@ -38,13 +38,13 @@ namespace Ixrodor.Providers
 			Match match = reName.Match(field);
 			if(!match.Success)
 			{
-				{ name = field; }
-				{ trip = null; }
+				name = field;
+				trip = null;
 			}
 			else
 			{
-				{ name = HttpUtility.HtmlDecode(match.Groups["name"].Value); }
-				{ trip = HtmlDecodeForCapturedText(match.Groups["trip"]); }
+				name = HttpUtility.HtmlDecode(match.Groups["name"].Value);
+				trip = HtmlDecodeForCapturedText(match.Groups["trip"]);
 			}
 
 			// After a match trip is never null, because a missing group decodes to an empty
@@ -61,9 +61,9 @@ namespace Ixrodor.Providers
 			Match match = reAttr.Match(field);
 			if(!match.Success)
 			{
-				{ time = null; }
-				{ hash = null; }
-				{ beid = null; }
+				time = null;
+				hash = null;
+				beid = null;
 			}
 			else
 			{
@@ -79,15 +79,15 @@ namespace Ixrodor.Providers
 				// UTC.
 				try
 				{
-					{ time = DateTime.ParseExact(dateString, "yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture); }
-					{ time = DateTime.SpecifyKind(time.Value.AddHours(-9.0d), DateTimeKind.Utc); }
+					time = DateTime.ParseExact(dateString, "yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture);
+					time = DateTime.SpecifyKind(time.Value.AddHours(-9.0d), DateTimeKind.Utc);
 				}
 				catch(FormatException)
 				{
-					{ time = null; }
+					time = null;
 				}
-				{ hash = HtmlDecodeForCapturedText(match.Groups["hash"]); }
-				{ beid = HtmlDecodeForCapturedText(match.Groups["beid"]); }
+				hash = HtmlDecodeForCapturedText(match.Groups["hash"]);
+				beid = HtmlDecodeForCapturedText(match.Groups["beid"]);
 			}
 		}
 
@@ -199,18 +199,16 @@ namespace Ixrodor.Providers
 				return null;
 			}
 
-			{
-				string name, trip;
-				ParseNameField(comment.Data[0], out name, out trip);
+			string name, trip;
+			ParseNameField(comment.Data[0], out name, out trip);
 
-				string hash, beid;
-				DateTime? time;
-				ParseAttributeField(comment.Data[2], out time, out hash, out beid);
+			string hash, beid;
+			DateTime? time;
+			ParseAttributeField(comment.Data[2], out time, out hash, out beid);
 
-				return new CommentContents(comment,
-					name, trip, comment.Data[1], hash, beid, time
-				);
-			}
+			return new CommentContents(comment,
+				name, trip, comment.Data[1], hash, beid, time
+			);
 		}
 
 		/// <summary>
