@@ -81,7 +81,7 @@ namespace Ixrodor {
 			string text = Option(args, name);
 			int port;
 			if (text == null) return 0;
-			if (!int.TryParse(text, out port) || port <= 0 || port > 65535) throw new ArgumentException("bad port: " + text);
+			if (!int.TryParse(text, out port) || port <= 0 || port > IPEndPoint.MaxPort) throw new ArgumentException("bad port: " + text);
 			return port;
 		}
 
