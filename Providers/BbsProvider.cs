@@ -20,8 +20,7 @@ namespace Ixrodor.Providers
                 var content = NetUtility.QueryUrl(url);
                 if(content != null)
                 {
-                    string text = this.Encoding.GetString(content);
-                    var items = this.ParseBoardTableContent(text);
+                    var items = this.ParseBoardTableContent(this.Encoding.GetString(content));
                     if(items.Length > 0)
                     {
                         return items;

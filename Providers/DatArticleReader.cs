@@ -60,8 +60,7 @@ namespace Ixrodor.Providers
                 DateTime serverTime;
                 if (res.Headers[HttpResponseHeader.Date] != null)
                 {
-                    string serverTimeStr = res.Headers[HttpResponseHeader.Date];
-                    serverTime = DateTime.Parse(serverTimeStr,
+                    serverTime = DateTime.Parse(res.Headers[HttpResponseHeader.Date],
                             System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
 
                     buf.ServerTime = serverTime;
@@ -74,8 +73,7 @@ namespace Ixrodor.Providers
                 }
 
                 var incremental = (res.StatusCode == System.Net.HttpStatusCode.PartialContent); // あぼーんレスな差分要求は416が帰ってくるので、PartialContentなら非差分
-                var src = res.GetResponseStream();
-                var rd = new StreamReader(src, Encoding);
+                var rd = new StreamReader(res.GetResponseStream(), Encoding);
                 string entry;
                 // A partial response is expected to begin with one empty line before the new
                 // entries. Anything else clears the count and throws, so the next call starts a
@@ -101,8 +99,7 @@ namespace Ixrodor.Providers
                     int n = ++this.readCount;
                     try
                     {
-                        var cm = ParseComment(serverTime, n, entry, incremental);
-                        buf.Add(cm);
+                        buf.Add(ParseComment(serverTime, n, entry, incremental));
                     }
                     catch (Exception ex)
                     {
